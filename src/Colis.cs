@@ -1,0 +1,13 @@
+namespace AlneZa
+{
+	/// <summary>
+	/// Barcode and scan state of one parcel in a shipment.
+	/// </summary>
+	public class Colis
+	{
+		public enum EtatColis { NonScanne, Absent, Present, Litige }
+
+		public string CodeBarre { get; set; }
+		public EtatColis Etat { get; set; }
+	}
+}
