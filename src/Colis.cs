@@ -5,7 +5,7 @@ namespace AlneZa
 	/// </summary>
 	public class Colis
 	{
-		public enum EtatColis { NonScanne, Absent, Present, Litige }
+		public enum EtatColis { NonScanne, Absent, Present, Litige, Inconnu }
 
 		public string CodeBarre { get; set; }
 		public EtatColis Etat { get; set; }

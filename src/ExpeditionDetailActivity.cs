@@ -31,6 +31,7 @@ using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 using Fragment = AndroidX.Fragment.App.Fragment;
 using FragmentTransaction = AndroidX.Fragment.App.FragmentTransaction;
 using File = Java.IO.File;
+using Result = Android.App.Result;
 
 namespace AlneZa
 {

@@ -2,7 +2,7 @@ namespace AlneZa
 {
 	public class Photo
 	{
-		public enum SendingState { Unsent, Sending, Sent}
+		public enum SendingState { Unsent, Sending, Sent, ListenToSend }
 
 		public string Path { get; set; } = string.Empty;
 		public string Url { get; set; } = string.Empty;

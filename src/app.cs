@@ -641,6 +641,11 @@ namespace AlneZa
             return null;
         }
 
+        public static FileDeValidation GetFile(FileType typeFile)
+        {
+            return GetFile((int)typeFile);
+        }
+
         public static FileDeValidation GetFileCourante()
         {
             switch (fileSelectionnee)

@@ -2,7 +2,7 @@ using System;
 
 namespace AlneZa.Utils
 {
-	public class DateXML
+	public static class DateXML
 	{
 		public static Int64 JourJulien(int annee, int mois, int jour) 
 		{
@@ -114,7 +114,7 @@ namespace AlneZa.Utils
 			return DateTime.Now;
 		}
 
-		public static DateTime DateFromDouble(double x)
+		public static DateTime DateFromDouble(this double x)
 		{
 			double t = Math.Floor(x);
 			double reste = x - t;

@@ -84,7 +84,7 @@ namespace AlneZa.Utils
 			return "";
 		}
 
-		public static string Formatte(string entree, string balise)
+		public static string Formatte(this string entree, string balise)
 		{
 			// Content is not escaped, so "<" or "</balise>" inside entree breaks later parsing.
 			return "<" + balise + ">" + entree + "</" + balise + ">";
@@ -100,12 +100,12 @@ namespace AlneZa.Utils
 			return "<" + balise + ">" + entree.ToString() + "</" + balise + ">";
 		}
 
-		public static string Formatte(int entree, string balise)
+		public static string Formatte(this int entree, string balise)
 		{
 			return "<" + balise + ">" + entree.ToString() + "</" + balise + ">";
 		}
 
-		public static string Formatte(Double entree, string balise)
+		public static string Formatte(this Double entree, string balise)
 		{
 			// ToString uses the current culture, so the decimal separator depends on the device;
 			// bool gives "True" or "False".

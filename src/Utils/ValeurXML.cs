@@ -4,7 +4,7 @@ namespace AlneZa.Utils
 {
 	public static class ValeurXML
 	{
-		public static Double DoubleValFR(string texte)
+		public static Double DoubleValFR(this string texte)
 		{
 			double x;
 			// The dot is turned into a comma, so this only parses correctly under a comma-decimal
@@ -64,7 +64,7 @@ namespace AlneZa.Utils
 			return x;
 		}
 
-		public static int IntVal(string texte)
+		public static int IntVal(this string texte)
 		{
 			int resInt;
 			// Unparsable or out-of-range text gives 0, indistinguishable from a real zero.
@@ -85,7 +85,7 @@ namespace AlneZa.Utils
 			return resInt;
 		}
 
-		public static string FormatAbsoluDecimales(Double valeur, int decimales)
+		public static string FormatAbsoluDecimales(this Double valeur, int decimales)
 		{
 			// CONVERSION facon C
 			Double unNumber = valeur;
