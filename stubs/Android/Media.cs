@@ -11,7 +11,7 @@ namespace Android.Media
 
 		public bool StartTone(Tone toneType, int durationMs)
 		{
-			StandIn.Device.Event("beep");
+			StandIn.Device.Event("beep", 1000);
 			return true;
 		}
 	}

@@ -17,12 +17,17 @@ namespace Android.Widget
 	public class Toast : Java.Lang.Object
 	{
 		readonly string text;
+		readonly ToastLength duration;
 
-		Toast(string text) { this.text = text; }
+		Toast(string text, ToastLength duration)
+		{
+			this.text = text;
+			this.duration = duration;
+		}
 
-		public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text);
+		public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text, duration);
 
-		public void Show() => StandIn.Device.Toast(text);
+		public void Show() => StandIn.Device.Toast(text, duration == ToastLength.Long);
 	}
 
 	public class LinearLayout : ViewGroup

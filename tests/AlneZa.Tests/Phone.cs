@@ -49,7 +49,7 @@ namespace AlneZa.Tests
 		public string Wait(string text)
 		{
 			Screen = execute("wait " + text);
-			Assert.Contains(text, Screen);
+			Assert.False(Screen.StartsWith("!!"), Screen);
 			return Screen;
 		}
 

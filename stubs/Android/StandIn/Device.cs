@@ -22,7 +22,7 @@ namespace StandIn
 		internal static Application Application;
 		internal static readonly List<Activity> Stack = new List<Activity>();
 		internal static readonly List<Dialog> Dialogs = new List<Dialog>();
-		internal static readonly List<string> Events = new List<string>();
+		internal static readonly List<(string line, DateTime until)> Events = new List<(string, DateTime)>();
 		internal static readonly SortedDictionary<int, string> Notifications = new SortedDictionary<int, string>();
 		internal static PermissionPrompt Prompt;
 		internal static bool InBackground;
@@ -205,12 +205,12 @@ namespace StandIn
 
 		internal static void Dismiss(Dialog dialog) => Ui(() => Dialogs.Remove(dialog));
 
-		internal static void Toast(string text) => Event("toast: " + text);
+		internal static void Toast(string text, bool longer) => Event("toast: " + text, longer ? 3500 : 2000);
 
-		/// <summary>Something the screen shows once: a toast, a beep.</summary>
-		internal static void Event(string line)
+		/// <summary>Something the screen shows for a while: a toast, a beep.</summary>
+		internal static void Event(string line, int milliseconds)
 		{
-			lock (Events) Events.Add(line);
+			lock (Events) Events.Add((line, DateTime.Now.AddMilliseconds(milliseconds)));
 		}
 
 		// Services

@@ -8,8 +8,8 @@ namespace StandIn
 {
 	internal static class Screen
 	{
-		/// <summary>Runs on the main thread. New toasts are shown once, unless only peeked at.</summary>
-		public static string Render(bool consume)
+		/// <summary>Runs on the main thread.</summary>
+		public static string Render()
 		{
 			var lines = new List<string>();
 			var top = Device.Top;
@@ -29,8 +29,8 @@ namespace StandIn
 			}
 			lock (Device.Events)
 			{
-				lines.AddRange(Device.Events);
-				if (consume) Device.Events.Clear();
+				Device.Events.RemoveAll(e => e.until < System.DateTime.Now);
+				lines.AddRange(Device.Events.Select(e => e.line));
 			}
 			lock (Device.Notifications)
 			{

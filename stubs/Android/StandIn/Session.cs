@@ -49,23 +49,25 @@ namespace StandIn
 					break;
 			}
 			Settle();
-			return (error != null ? "!! " + error + "\n" : "") + Render(true);
+			return (error != null ? "!! " + error + "\n" : "") + Render();
 		}
 
-		static string Render(bool consume)
+		static string Render()
 		{
 			string screen = "(the app has ended)";
-			Device.Main.Invoke(() => screen = Screen.Render(consume));
+			Device.Main.Invoke(() => screen = Screen.Render());
 			return screen;
 		}
 
-		/// <summary>Lets the main thread finish what the command set going.</summary>
+		/// <summary>Lets the app finish what the command set going (work posted to the main thread or queued on the pool), as a user takes a moment between two actions.</summary>
 		static void Settle()
 		{
-			for (int i = 0; i < 3 && !Device.Ended; i++)
+			var end = DateTime.Now.AddSeconds(2);
+			for (int calm = 0; calm < 3 && DateTime.Now < end && !Device.Ended;)
 			{
 				Device.Main.Invoke(() => { });
-				Thread.Sleep(10);
+				Thread.Sleep(15);
+				calm = Device.Main.Idle && ThreadPool.PendingWorkItemCount == 0 ? calm + 1 : 0;
 			}
 		}
 
@@ -75,10 +77,10 @@ namespace StandIn
 			while (DateTime.Now < end && !Device.Ended)
 			{
 				Settle();
-				if (Render(false).Contains(text)) return Render(true);
+				if (Render().Contains(text)) return Render();
 				Thread.Sleep(50);
 			}
-			return "!! \"" + text + "\" not shown after 10 s\n" + Render(true);
+			return "!! \"" + text + "\" not shown after 10 s\n" + Render();
 		}
 
 		static Android.App.Dialog TopDialog => Device.Dialogs.LastOrDefault(d => d.Owner == Device.Top);
