@@ -33,13 +33,14 @@ namespace AlneZa.Tests
 			Screen = execute("screen");
 		}
 
-		/// <summary>A phone whose permissions were granted before, with these preferences (JSON) already stored.</summary>
-		public static Phone Ready(string preferences = "{}", int proxyPort = 1)
+		/// <summary>A phone whose permissions were granted before, with these preferences (JSON) already stored, and whatever else prepare leaves in its data folder.</summary>
+		public static Phone Ready(string preferences = "{}", int proxyPort = 1, Action<string> prepare = null)
 		{
 			var dir = Path.Combine(Path.GetTempPath(), "alneza-phone-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			File.WriteAllText(Path.Combine(dir, "device.json"), Permissions);
 			File.WriteAllText(Path.Combine(dir, "preferences.json"), preferences);
+			prepare?.Invoke(dir);
 			return new Phone(dir, proxyPort);
 		}
 
