@@ -205,6 +205,15 @@ namespace StandIn
 				case "location":
 					Device.Switch(command, arg == "on");
 					return null;
+				case "bluetooth":
+					Android.Bluetooth.BluetoothAdapter.DefaultAdapter.Switch(arg == "on");
+					return null;
+				case "bt-device":
+					int mac = arg.LastIndexOf(' ');
+					Android.Bluetooth.BluetoothAdapter.InRange[arg.Substring(mac + 1)] = arg.Substring(0, mac);
+					return null;
+				case "scanner":
+					return Android.Bluetooth.BluetoothAdapter.Connected?.Send(arg + "\r\n") == true ? null : "no scanner connected";
 				default:
 					return "unknown command " + command;
 			}

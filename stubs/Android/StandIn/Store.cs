@@ -2,6 +2,7 @@
 // (device settings, Preferences, SecureStorage).
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 
 namespace StandIn
@@ -20,6 +21,12 @@ namespace StandIn
 		public string Get(string key)
 		{
 			lock (values) return values.TryGetValue(key, out var value) ? value : null;
+		}
+
+		/// <summary>The rest of each key that starts with that prefix.</summary>
+		public List<string> Keys(string prefix)
+		{
+			lock (values) return values.Keys.Where(k => k.StartsWith(prefix)).Select(k => k.Substring(prefix.Length)).ToList();
 		}
 
 		public void Set(string key, string value)
