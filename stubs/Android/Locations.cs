@@ -62,6 +62,15 @@ namespace Android.Locations
 		}
 
 		public Location GetLastKnownLocation(string provider) => IsProviderEnabled(provider) ? Last : null;
+
+		/// <summary>The GPS gets a fix: each listener hears it on the main thread, and it becomes the last known one.</summary>
+		internal void Fix(double latitude, double longitude)
+		{
+			Last = new Location(GpsProvider) { Latitude = latitude, Longitude = longitude };
+			List<ILocationListener> listeners;
+			lock (Listeners) listeners = new List<ILocationListener>(Listeners);
+			foreach (var listener in listeners) listener.OnLocationChanged(Last);
+		}
 	}
 
 	public class LocationChangedEventArgs : EventArgs

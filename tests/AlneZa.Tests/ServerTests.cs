@@ -24,7 +24,7 @@ namespace AlneZa.Tests
 
 			var preferences = File.ReadAllText(Path.Combine(phone.DataDir, "preferences.json"));
 			Assert.Matches("\"Token\":\"[0-9a-f]{32}\"", preferences);
-			Assert.Contains("\"IMG_MAX_W\":\"800\",\"IMG_MAX_H\":\"600\",\"GPS_DELAY\":\"5\",\"GPS_MAX\":\"20\"", preferences);
+			Assert.Contains("\"IMG_MAX_W\":\"800\",\"IMG_MAX_H\":\"600\",\"GPS_DELAY\":\"2\",\"GPS_MAX\":\"20\"", preferences);
 			Assert.Contains("\"Login\":\"livreur\"", preferences);
 			Assert.Contains("\"Password\":\"motdepasse\"", File.ReadAllText(Path.Combine(phone.DataDir, "securestorage.json")));
 		}

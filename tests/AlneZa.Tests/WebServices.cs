@@ -19,6 +19,8 @@ namespace AlneZa.Tests
 
 		public static int Port => server.Value.Port;
 
+		public static System.Collections.Generic.IReadOnlyList<string> Log => server.Value.Log;
+
 		/// <summary>Waits (10 s at most) for a line of the server's log that matches the pattern, and returns its match.</summary>
 		public static Match Logged(string pattern)
 		{
@@ -31,7 +33,7 @@ namespace AlneZa.Tests
 			return null;
 		}
 
-		/// <summary>A phone logged in with that user, on the menu.</summary>
+		/// <summary>A phone logged in with that user, on the menu (past the user's login message, if any).</summary>
 		public static Phone LoggedIn(string login = "chauffeur", string password = "secret", Action<string> prepare = null)
 		{
 			var phone = Phone.Ready(proxyPort: Port, prepare: prepare);
@@ -39,7 +41,8 @@ namespace AlneZa.Tests
 			phone.Do("type editText_Login " + login);
 			phone.Do("type editText_Mdp " + password);
 			phone.Do("tap button_Connect");
-			phone.Wait("== AlneZa ==");
+			phone.Wait(login == "livreur" ? "-- dialog: Message --" : "== AlneZa ==");
+			if (login == "livreur") phone.Do("tap OK");
 			return phone;
 		}
 	}

@@ -2,6 +2,7 @@
 // typing, a scanner code, a GPS fix, ...) into what the phone would do, then prints the screen.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -204,6 +205,11 @@ namespace StandIn
 				case "network":
 				case "location":
 					Device.Switch(command, arg == "on");
+					return null;
+				case "gps":
+					if (!Device.IsOn("location")) return "location is off";
+					var fix = arg.Split(' ');
+					Android.Locations.LocationManager.Instance.Fix(double.Parse(fix[0], CultureInfo.InvariantCulture), double.Parse(fix[1], CultureInfo.InvariantCulture));
 					return null;
 				case "bluetooth":
 					Android.Bluetooth.BluetoothAdapter.DefaultAdapter.Switch(arg == "on");
