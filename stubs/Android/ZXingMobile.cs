@@ -38,7 +38,8 @@ namespace ZXing.Mobile
 			Task.Run(() =>
 			{
 				using var bitmap = SKBitmap.Decode(file);
-				var source = new RGBLuminanceSource(bitmap.Bytes, bitmap.Width, bitmap.Height, RGBLuminanceSource.BitmapFormat.BGRA32);
+				var source = new RGBLuminanceSource(bitmap.Bytes, bitmap.Width, bitmap.Height,
+					bitmap.ColorType == SKColorType.Rgba8888 ? RGBLuminanceSource.BitmapFormat.RGBA32 : RGBLuminanceSource.BitmapFormat.BGRA32);
 				var result = new BarcodeReaderGeneric { Options = { TryHarder = true } }.Decode(source);
 				if (result != null) handler(result);
 			});

@@ -211,6 +211,22 @@ namespace StandIn
 					var fix = arg.Split(' ');
 					Android.Locations.LocationManager.Instance.Fix(double.Parse(fix[0], CultureInfo.InvariantCulture), double.Parse(fix[1], CultureInfo.InvariantCulture));
 					return null;
+				case "camera":
+					if (!System.IO.File.Exists(arg)) return "no image " + arg;
+					if (Device.Top is CameraAppActivity cameraApp)
+					{
+						cameraApp.Take(arg);
+						return null;
+					}
+					var scanner = (Device.Top as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.Fragments.OfType<ZXing.Mobile.ZXingScannerFragment>().FirstOrDefault(f => f.Scanning);
+					if (scanner == null) return "the camera is not in use";
+					scanner.See(arg);
+					return null;
+				case "sign":
+					var pad = Reachable().OfType<Xamarin.Controls.SignaturePadView>().FirstOrDefault() ?? throw new ArgumentException("no signature pad");
+					pad.Strokes.Add(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+						.Select(p => p.Split(',')).Select(p => new SkiaSharp.SKPoint(float.Parse(p[0], CultureInfo.InvariantCulture), float.Parse(p[1], CultureInfo.InvariantCulture))).ToList());
+					return null;
 				case "bluetooth":
 					Android.Bluetooth.BluetoothAdapter.DefaultAdapter.Switch(arg == "on");
 					return null;
