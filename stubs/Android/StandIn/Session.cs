@@ -30,9 +30,11 @@ namespace StandIn
 
 		public string Execute(string line)
 		{
-			line = line.Trim();
+			line = line.TrimStart().TrimEnd('\r', '\n');
 			int space = line.IndexOf(' ');
-			string command = space < 0 ? line : line.Substring(0, space), arg = space < 0 ? "" : line.Substring(space + 1).Trim();
+			string command = space < 0 ? line.Trim() : line.Substring(0, space), arg = space < 0 ? "" : line.Substring(space + 1);
+			// What the user types keeps its spaces (a space may end a barcode); the rest is trimmed.
+			if (command != "type") arg = arg.Trim();
 			string error = null;
 			if (Device.Ended) return "(the app has ended)";
 			switch (command)
