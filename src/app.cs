@@ -749,9 +749,7 @@ namespace AlneZa
 
                 SaveExpeditionsOnDevice(to);
 
-                laFileFrom.Reset();
-
-                SaveExpeditionsOnDevice(from);
+                ResetFile(from);
             }
         }
 

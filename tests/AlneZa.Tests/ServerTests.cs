@@ -90,6 +90,32 @@ namespace AlneZa.Tests
 			WebServices.Logged("weight 5 on EXP1002");
 		}
 
+		[Fact]
+		public void Shipments_moved_to_another_queue_are_only_there_after_a_restart()
+		{
+			string dir;
+			using (var phone = WebServices.LoggedIn())
+			{
+				dir = phone.DataDir;
+				phone.Do("tap buttonScanner");
+				phone.Do("type editTextScanIntegre COLIS0001");
+				phone.Do("type editTextScanIntegre COLIS0004");
+				phone.Wait("1: \"Librairie");
+				phone.Do("longitem scanFragment_listView 1");
+				phone.Do("choose 1");
+				phone.Do("tap Valider");
+				phone.Do("longitem scanFragment_listView 0");
+				phone.Do("choose 2");
+				phone.Do("tap Déplacer tout");
+				Assert.Contains("scanFragment_listView: 0 rows", phone.Do("tap Valider"));
+			}
+
+			using var again = new Phone(dir, WebServices.Port);
+			Assert.Contains("scanFragment_listView: 0 rows", again.Do("tap buttonScanner"));
+			Assert.Contains("1 rows\n    0: \"Librairie", again.Do("tab 1"));
+			Assert.Contains("1 rows\n    0: \"Boulangerie", again.Do("tab 2"));
+		}
+
 		/// <summary>Validates the Ramasse queue holding that parcel; returns the consignment note the server made.</summary>
 		static string Validate(Phone phone, string colis, string note)
 		{
