@@ -239,7 +239,7 @@ namespace AndroidX.ViewPager.Widget
 		{
 			foreach (var page in pages.ToList())
 			{
-				if (adapter.GetItemPosition(page.Value) != PagerAdapter.PositionNone) continue;
+				if (adapter.GetItemPosition(page.Value) != PagerAdapter.POSITION_NONE) continue;
 				adapter.DestroyItem(this, page.Key, page.Value);
 				pages.Remove(page.Key);
 			}
@@ -261,8 +261,7 @@ namespace AndroidX.ViewPager.Widget
 
 	public abstract class PagerAdapter : Java.Lang.Object
 	{
-		internal const int PositionNone = -2;
-		public const int POSITION_NONE = PositionNone;
+		public const int POSITION_NONE = -2;
 		internal ViewPager Pager;
 
 		public abstract int Count { get; }

@@ -78,8 +78,6 @@ namespace Android.App
 
 		public void SetContentView(int layoutResID) => Content = Device.Res.Inflate(layoutResID, this);
 
-		internal void SetContentView(View view) => Content = view;
-
 		public T FindViewById<T>(int id) where T : View => Content?.FindViewById<T>(id);
 
 		public void Finish() => Device.Finish(this);

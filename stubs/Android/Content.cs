@@ -65,8 +65,7 @@ namespace Android.Content
 
 	public class ComponentName : Java.Lang.Object
 	{
-		public ComponentName(Context context, Type type) { ClassName = type.FullName; }
-		public string ClassName { get; }
+		public ComponentName(Context context, Type type) { }
 	}
 
 	public interface IServiceConnection
