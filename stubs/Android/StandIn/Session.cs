@@ -80,7 +80,8 @@ namespace StandIn
 			while (DateTime.Now < end && !Device.Ended)
 			{
 				Settle();
-				if (Render().Contains(text)) return Render();
+				var screen = Render();
+				if (screen.Contains(text)) return screen;
 				Thread.Sleep(50);
 			}
 			return "!! \"" + text + "\" not shown after 10 s\n" + Render();
