@@ -535,9 +535,8 @@ namespace AlneZa
             });
             builder.SetNegativeButton("Non", (c, ev) =>
             {
-                // The restored state is not saved to the device, although the new state was
-                // already saved before this dialog opened.
                 C.Etat = old;
+                App.SaveExpeditionsOnDevice(App.fileSelectionnee);
                 this.RefreshList();
                 dialog.Dismiss();
             });

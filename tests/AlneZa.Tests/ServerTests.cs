@@ -48,14 +48,27 @@ namespace AlneZa.Tests
 		[Fact]
 		public void A_scanned_code_brings_its_shipment_and_an_unknown_one_stays_unknown()
 		{
-			using var phone = WebServices.LoggedIn();
-			phone.Do("tap buttonScanner");
-			phone.Do("type editTextScanIntegre COLIS0005");
-			phone.Wait("0: \"Garage Petit");
-			Assert.Contains("\"Colis : 1/2\" | \"Poids : 30,000kg\" {boutonerreur}", phone.Screen);
-			phone.Do("type editTextScanIntegre INCONNU42");
-			phone.Wait("1: \"INCONNU42\" | \"Code barre inconnu");
+			string dir;
+			using (var first = WebServices.LoggedIn())
+			{
+				dir = first.DataDir;
+				first.Do("tap buttonScanner");
+				first.Do("type editTextScanIntegre COLIS0005");
+				first.Wait("0: \"Garage Petit");
+				Assert.Contains("\"Colis : 1/2\" | \"Poids : 30,000kg\" {boutonerreur}", first.Screen);
+				first.Do("type editTextScanIntegre INCONNU42");
+				first.Wait("1: \"INCONNU42\" | \"Code barre inconnu");
 
+				first.Do("item scanFragment_listView 0");
+				first.Do("item list_view_serial 0");
+				first.Do("choose 0");
+				first.Do("tap Valider");
+				first.Wait("-- dialog: Tous les colis sont marqués absents --");
+				Assert.Contains("0: \"COLIS0005\" | \"Scanné\"", first.Do("tap Non"));
+			}
+
+			using var phone = new Phone(dir, WebServices.Port);
+			phone.Do("tap buttonScanner");
 			phone.Do("item scanFragment_listView 0");
 			Assert.StartsWith("== Détail de l'expédition ==", phone.Screen);
 			Assert.Contains("0: \"COLIS0005\" | \"Scanné\"\n    1: \"COLIS0006\" | \"\"", phone.Screen);
