@@ -121,8 +121,6 @@ namespace AlneZa.Utils
 			// t est la date sans l'heure
 			Int64 lDate = (Int64)t;
 			DateTime r = DateXML.DateFromJour(lDate);
-			// Seconds are floored, so a fraction from JourNumerique can come back one second
-			// short.
 			TimeSpan ts = DateXML.DureeFromDouble(reste);
 			DateTime rr = r + ts;
 			return rr;
@@ -141,7 +139,7 @@ namespace AlneZa.Utils
 			// fractionnaire
 			r = t - minutes;
 			t = 60 * r;
-			int secondes = (int)(Math.Floor(t));
+			int secondes = (int)(Math.Round(t));
 			
 
 			TimeSpan s = new TimeSpan(heures, minutes, secondes);

@@ -51,9 +51,8 @@ namespace AlneZa.Tests
 			Assert.Equal(-1, DateXML.JourJulien(0, 1, 1));
 			Assert.Equal(2451545.25, DateXML.JourNumerique(new DateTime(2000, 1, 1, 6, 0, 0)));
 
-			var date = new DateTime(2026, 12, 14, 10, 30, 15);
-			var retour = DateXML.JourNumerique(date).DateFromDouble();
-			Assert.InRange((date - retour).TotalSeconds, 0, 1);
+			var date = new DateTime(2026, 12, 14, 1, 52, 3);
+			Assert.Equal(date, DateXML.JourNumerique(date).DateFromDouble());
 			Assert.Equal(new DateTime(1582, 10, 15), DateXML.DateFromJour(DateXML.JourJulien(1582, 10, 15)));
 		}
 
