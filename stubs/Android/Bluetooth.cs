@@ -62,7 +62,7 @@ namespace Android.Bluetooth
 		public bool StartDiscovery()
 		{
 			if (!IsEnabled) return false;
-			int search = ++discovery;
+			int search = discovery = Math.Abs(discovery) + 1;
 			Device.SendBroadcast(new Intent(ActionDiscoveryStarted));
 			Task.Run(() =>
 			{

@@ -21,6 +21,8 @@ namespace AlneZa.Tests
 			phone.Do("tap buttonRechercher");
 			phone.Wait("listDiscovery: 1 rows\n    0: \"Scanner Zebra\"");
 			phone.Wait("buttonRechercher: [Rechercher des périphériques]");
+			Assert.Contains("buttonRechercher: [Arrêter la recherche]", phone.Do("tap buttonRechercher"));
+			phone.Wait("buttonRechercher: [Rechercher des périphériques]");
 			Assert.DoesNotContain("Service de scan actif", phone.Do("item listDiscovery 0"));
 			phone.Wait("AlneZa: Service de scan actif");
 			Assert.Contains("\"bonded 00:11:22:33:44:55\":\"Scanner Zebra\"", File.ReadAllText(Path.Combine(phone.DataDir, "device.json")));
