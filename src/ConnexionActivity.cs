@@ -109,7 +109,7 @@ namespace AlneZa
 
             string retour = string.Empty;
 
-            string url = "http://mobile.example/test001.php";
+            string url = "https://mobile.example/test001.php";
             JsonConnect obj = new JsonConnect
             {
                 login = login,

@@ -217,7 +217,7 @@ namespace AlneZa
         {
             string retour = string.Empty;
 
-            string url = "http://mob.tracking.example/expedition2.php";
+            string url = "https://mob.tracking.example/expedition2.php";
             url = url + "?serial=" + Uri.EscapeDataString(barcode) + "&token=" + Uri.EscapeDataString(AppPreferences.Token);
 
             if (App.IsOnline(this))
@@ -253,7 +253,7 @@ namespace AlneZa
         private async Task RequestCmrAsync(string barcode)
         {
             string retour = string.Empty;
-            string url = "http://mob.tracking.example/cmr.php";
+            string url = "https://mob.tracking.example/cmr.php";
             url = url + "?token=" + Uri.EscapeDataString(AppPreferences.Token) + "&tracking_number=" + Uri.EscapeDataString(barcode);
 
             if (App.IsOnline(this))

@@ -34,7 +34,7 @@ namespace AlneZa
         public static string photoPath = string.Empty;
 
         public static readonly HttpClient clientHttp = new HttpClient();
-        public const string URL_SERVEUR = "http://api.parcels.example";
+        public const string URL_SERVEUR = "https://api.parcels.example";
 
         //
         // User interface

@@ -42,9 +42,9 @@ namespace Server
             data = JsonConvert.DeserializeObject<DataFile>(File.ReadAllText(this.dataFile)) ?? new DataFile();
         }
 
-        public Reply Handle(string method, string host, string path, Dictionary<string, string> query, string body)
+        public Reply Handle(string method, string scheme, string host, string path, Dictionary<string, string> query, string body)
         {
-            string where = method + " " + host + path;
+            string where = method + " " + scheme + "://" + host + path;
             string route = method + " " + host.ToLowerInvariant() + path;
             Func<User, Dictionary<string, string>, string, Reply> handler;
             bool needsToken = true;

@@ -143,7 +143,7 @@ namespace Server
                 string path = question < 0 ? pathAndQuery : pathAndQuery.Substring(0, question);
                 string query = question < 0 ? "" : pathAndQuery.Substring(question + 1);
 
-                Reply reply = services.Handle(method, host, path, ParseQuery(query), Encoding.UTF8.GetString(body));
+                Reply reply = services.Handle(method, tunnelHost != null ? "https" : "http", host, path, ParseQuery(query), Encoding.UTF8.GetString(body));
                 Record(reply.LogLine);
 
                 string connection;

@@ -31,6 +31,7 @@ namespace AlneZa.Tests
 			phone.Do("tap buttonScanner");
 			phone.Do("scanner COLIS0010");
 			phone.Wait("0: \"Fromagerie Roux");
+			WebServices.Logged("GET https://mob.tracking.example/expedition2.php serial COLIS0010");
 			phone.Do("scanner 85%");
 			phone.Wait("toast: 85%");
 		}

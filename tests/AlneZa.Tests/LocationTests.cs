@@ -14,7 +14,7 @@ namespace AlneZa.Tests
 		{
 			using var phone = WebServices.LoggedIn("livreur", "motdepasse");
 			phone.Do("gps 47.2184 -1.5536");
-			WebServices.Logged("1 positions stored \\(47.218400 -1.553600" + Date + "\\)");
+			WebServices.Logged("POST https://api.parcels.example/gpsin2.php: 1 positions stored \\(47.218400 -1.553600" + Date + "\\)");
 			phone.Do("gps 47.3 -1.6");
 
 			phone.Do("network off");

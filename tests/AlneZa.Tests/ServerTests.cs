@@ -21,6 +21,7 @@ namespace AlneZa.Tests
 			phone.Do("tap button_Connect");
 			phone.Wait("-- dialog: Message --\nBienvenue ! Pensez à valider vos tournées avant 18 h.");
 			Assert.StartsWith("== AlneZa ==", phone.Do("tap OK"));
+			WebServices.Logged("POST https://mobile.example/test001.php login livreur: token issued");
 
 			var preferences = File.ReadAllText(Path.Combine(phone.DataDir, "preferences.json"));
 			Assert.Matches("\"Token\":\"[0-9a-f]{32}\"", preferences);
