@@ -96,7 +96,15 @@ namespace AlneZa
         {
             if (checkBoxSaisieManuelle.Checked)
             {
-                AppPreferences.BarCodeEndChar = System.Text.RegularExpressions.Regex.Unescape(editTextBarcodeEnd.Text);
+                try
+                {
+                    AppPreferences.BarCodeEndChar = System.Text.RegularExpressions.Regex.Unescape(editTextBarcodeEnd.Text);
+                }
+                catch (ArgumentException)
+                {
+                    Toast.MakeText(Activity, "Caractère de fin invalide.", ToastLength.Short).Show();
+                    return;
+                }
             }
             else if (spinnerBarcodeEnd.SelectedItemPosition >= 0 && spinnerBarcodeEnd.SelectedItemPosition < BarcodeDelimiter.TRANSLATED_CHOICES.Length)
             {

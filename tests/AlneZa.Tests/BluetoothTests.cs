@@ -13,6 +13,11 @@ namespace AlneZa.Tests
 		{
 			using var phone = WebServices.LoggedIn();
 			phone.Do("menu Paramètres");
+			phone.Do("menu Caractère de fin de code-barre");
+			phone.Do("check checkBox_saisie_manuelle");
+			phone.Do("type editText_bc_end \\q");
+			Assert.Contains("toast: Caractère de fin invalide.", phone.Do("tap buttonSave"));
+			phone.Do("tap buttonCancel");
 			phone.Do(Scanner);
 			phone.Do("bluetooth off");
 			Assert.Contains("toast: Le bluetooth doit être activé pour rechercher des périphériques", phone.Do("tap buttonRechercher"));
