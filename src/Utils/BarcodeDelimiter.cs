@@ -46,7 +46,7 @@ namespace AlneZa.Utils
 			{
 				char ch = input[i];
 				bool IsControl = char.IsControl(ch);
-				int num = char.ConvertToUtf32(input, i);
+				int num = ch;
 				if (IsControl)
 				{
 					sb.Append(string.Format("\\u{0:X4}", num));

@@ -27,9 +27,7 @@ namespace AlneZa.Utils
 				{
 					res.Add(findval);
 					string balEnd = "</" + bal + ">";
-					int lensuite = texte1.IndexOf(balEnd);
-					// If the closing tag sits at index 0, texte1 never shrinks and the loop keeps
-					// adding the same value.
+					int lensuite = texte1.IndexOf(balEnd, texte1.IndexOf("<" + bal + ">"));
 					if (lensuite > 0)
 					{
 						string s = texte1.Substring(lensuite + balEnd.Length);

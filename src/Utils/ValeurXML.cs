@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace AlneZa.Utils
 {
@@ -30,20 +31,20 @@ namespace AlneZa.Utils
 			{
 				// A 0 result can mean the current culture ignored the separator, so the other
 				// separator is retried.
-				x = Double.Parse(newText);
+				x = Double.Parse(newText, NumberStyles.Float);
 				if (x == 0)
 				{
 					// ca ne passe pas ====> essai inverse
 					if (texte.IndexOf(".") >= 0)
 					{
 						newText = texte.Replace(".", ",");
-						x = Double.Parse(newText);
+						x = Double.Parse(newText, NumberStyles.Float);
 					}
 					else
 						if (texte.IndexOf(",") >= 0)
 					{
 						newText = texte.Replace(",", ".");
-						x = Double.Parse(newText);
+						x = Double.Parse(newText, NumberStyles.Float);
 					}
 				}
 			}
@@ -52,9 +53,12 @@ namespace AlneZa.Utils
 				if (texte.IndexOf(".") >= 0)
 				{
 					newText = texte.Replace(".", ",");
-					// This retry is not guarded; a text that still fails to parse throws to the
-					// caller.
-					x = Double.Parse(newText);
+					Double.TryParse(newText, NumberStyles.Float, null, out x);
+				}
+				else if (texte.IndexOf(",") >= 0)
+				{
+					newText = texte.Replace(",", ".");
+					Double.TryParse(newText, NumberStyles.Float, null, out x);
 				}
 				else
 				{
@@ -188,9 +192,7 @@ namespace AlneZa.Utils
 					}
 					else
 					{
-						// Adds a comma even under a dot culture, so output separators can be
-						// mixed.
-						res += ",";
+						res += NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
 						ll = decimales;
 					}
 					for (int i = 0; i < ll; i++)
@@ -212,7 +214,7 @@ namespace AlneZa.Utils
 					string ent = res.Substring(0, iEpt);
 					string suf = res.Substring(iEpt);
 					res = ent;
-					res += ",";
+					res += NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
 					for (int i = 0; i < decimales; i++)
 					{
 						res += "0";
@@ -223,7 +225,7 @@ namespace AlneZa.Utils
 				{
 					if (decimales > 0)
 					{
-						res += ",";
+						res += NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
 						for (int i = 0; i < decimales; i++)
 						{
 							res += "0";

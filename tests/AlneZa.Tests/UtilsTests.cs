@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using AlneZa.Utils;
 using Xunit;
 
@@ -17,6 +18,7 @@ namespace AlneZa.Tests
 			string texte = "a".Formatte("_X") + "b".Formatte("_X") + 12.Formatte("_N") + 1.5.Formatte("_D");
 
 			Assert.Equal(new[] { "a", "b" }, StringXML.AnalyseObjets(texte, "_X"));
+			Assert.Equal(new[] { "a" }, StringXML.AnalyseObjets("</_X>" + "a".Formatte("_X"), "_X"));
 			Assert.Equal("1,5", StringXML.InnerText(texte, "_D"));
 			Assert.Equal("a", StringXML.FindBalise("_X", texte));
 			Assert.Equal("12", StringXML.InnerText(texte, "_N"));
@@ -36,6 +38,16 @@ namespace AlneZa.Tests
 			Assert.Equal(7, "7".IntVal());
 			Assert.Equal(0, "7x".IntVal());
 			Assert.Equal(2.5, ValeurXML.DoubleValAlways("2.5"));
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("en-US");
+			try
+			{
+				Assert.Equal(12.5, ValeurXML.DoubleValAlways("12,5"));
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 
 			Assert.Equal("12,000", 12.0.FormatAbsoluDecimales(3));
 			Assert.Equal("3,14", 3.14159.FormatAbsoluDecimales(2));
@@ -66,6 +78,7 @@ namespace AlneZa.Tests
 			Assert.False(BarcodeDelimiter.IsEmptyChar("\t"));
 			Assert.False(BarcodeDelimiter.IsEmptyChar(";"));
 			Assert.Equal("A\\u000DB\\u0009", "A\rB\t".ReplaceCtrl());
+			Assert.Equal("\U0001F600\\u000D", "\U0001F600\r".ReplaceCtrl());
 		}
 	}
 }
