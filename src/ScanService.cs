@@ -24,6 +24,7 @@ namespace AlneZa
         private IBinder binder;
         private static bool canSend = true;
         private static bool isRunning = false;
+        private static readonly object verrouEnvoi = new object();
         public event PropertyChangedEventHandler PropertyChanged;
 
         public event EventHandler<BarCodeScannedEventArgs> BarCodeScanned = delegate { };
@@ -116,6 +117,7 @@ namespace AlneZa
             {
                 ReadThread read = new ReadThread(App.LeSocket.InputStream);
                 read.StreamRead += Reading_StreamRead;
+                isRunning = true;
                 read.Start();
             }
         }
@@ -153,16 +155,20 @@ namespace AlneZa
                 base.Run();
                 byte[] buffer = new byte[1024];
 
-                isRunning = true;
                 while (true)
                 {
                     try
                     {
                         int size = input.Read(buffer, 0, buffer.Length);
+                        if (size <= 0) break;
                         String data = Encoding.UTF8.GetString(buffer, 0, size);
                         OnStreamRead(new StreamReadEventArgs(data));
                     }
                     catch (Java.IO.IOException)
+                    {
+                        break;
+                    }
+                    catch (IOException)
                     {
                         break;
                     }
@@ -183,12 +189,18 @@ namespace AlneZa
         {
             if (AppPreferences.Token.Length > 0)
             {
-                while (!CanSend)
+                while (true)
                 {
+                    lock (verrouEnvoi)
+                    {
+                        if (CanSend)
+                        {
+                            CanSend = false;
+                            break;
+                        }
+                    }
                     await Task.Delay(25);
                 }
-
-                CanSend = false;
 
 
                 string trimed = App.RemoveWhiteSpaces(e.Data);
