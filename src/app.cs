@@ -425,9 +425,9 @@ namespace AlneZa
             {
                 liste = new List<string>(System.IO.File.ReadAllLines(pointFile));
 
-                if (liste.Count > AppPreferences.GPSMax)
+                if (liste.Count >= AppPreferences.GPSMax)
                 {
-                    var aSuppr = liste.Count - AppPreferences.GPSMax;
+                    var aSuppr = Math.Min(liste.Count, liste.Count - AppPreferences.GPSMax + 1);
                     liste.RemoveRange(0, aSuppr);
                 }
             }
@@ -558,10 +558,11 @@ namespace AlneZa
             // Cancel discovery because it's costly and we're about to connect
             _adapter.CancelDiscovery();
 
+            BluetoothSocket s = null;
             try
             {
                 UUID uuid = UUID.FromString("00001101-0000-1000-8000-00805F9B34FB");
-                var s = dev.CreateRfcommSocketToServiceRecord(uuid);
+                s = dev.CreateRfcommSocketToServiceRecord(uuid);
 
                 s.Connect();
                 LeSocket = s;
@@ -569,6 +570,7 @@ namespace AlneZa
             }
             catch (Exception)
             {
+                s?.Close();
                 OnBluetoothConnectionFailed(new EventArgs());
                 return;
             }
@@ -712,7 +714,7 @@ namespace AlneZa
             var laFileFrom = App.GetFile(from);
             var laFileTo = App.GetFile(to);
 
-            if (FindExpedition(expe.Identifiant, to) != null)
+            if (expe.Identifiant.Length > 0 ? FindExpedition(expe.Identifiant, to) != null : FindUnknownBarcode(GetFile(to), expe.LesColis[0].CodeBarre) != null)
             {
                 // in both; no need to go further!
                 return;
