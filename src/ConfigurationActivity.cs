@@ -232,7 +232,7 @@ namespace AlneZa
             for (int i = 0; i < _adapter.BondedDevices.Count; i++)
             {
                 if (BondedCollection[i] == null) break;
-                if (BondedCollection[i].Name == null) break;
+                if (BondedCollection[i].Name == null) continue;
                 ListAdapterD.Add(BondedCollection[i].Name);
                 FoundDevices.Add(BondedCollection[i]);
             }

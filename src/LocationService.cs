@@ -117,7 +117,7 @@ namespace AlneZa
             locationCriteria.HorizontalAccuracy = Accuracy.High;
 
             string locationProvider = LocMgr.GetBestProvider(locationCriteria, true);
-            LocMgr.RequestLocationUpdates(locationProvider, AppPreferences.GPSDelay * 1000 / 2, 0, this);
+            LocMgr.RequestLocationUpdates(locationProvider ?? LocationManager.GpsProvider, AppPreferences.GPSDelay * 1000 / 2, 0, this);
         }
 
         public override void OnDestroy()

@@ -30,8 +30,12 @@ namespace AlneZa
 		{
 			base.OnResume();
 			// Checked on every resume so that returning from the system permission dialog re-runs
-			// the chain until all permissions are granted.
-			DemanderPermissions();
+			// the chain until all permissions are granted; an instance that the answer finished
+			// leaves it to the one it started.
+			if (!IsFinishing)
+			{
+				DemanderPermissions();
+			}
 		}
 
 		private void DemanderPermissions()

@@ -61,7 +61,15 @@ namespace AlneZa
 		{
 			RunOnUiThread(() =>
 			{
-				Disconnect();
+				// Only the first screen to hear it logs out; the others just close.
+				if (AppPreferences.Token.Length > 0)
+				{
+					Disconnect();
+				}
+				else
+				{
+					Finish();
+				}
 			});
 		}
 

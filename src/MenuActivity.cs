@@ -130,7 +130,14 @@ namespace AlneZa
 			// a network failure leaves the reply empty and returns false.
 			if (retour.Length > 0)
 			{
-				JsonRetour jsRetour = JsonConvert.DeserializeObject<JsonRetour>(retour);
+				JsonRetour jsRetour = null;
+				try
+				{
+					jsRetour = JsonConvert.DeserializeObject<JsonRetour>(retour);
+				}
+				catch (Exception)
+				{
+				}
 
 				if (jsRetour != null)
 				{
