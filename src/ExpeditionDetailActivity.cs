@@ -139,9 +139,9 @@ namespace AlneZa
                 // Every complete code before a delimiter is sent; the text after the last
                 // delimiter is a partial scan kept for the next keystroke.
                 string[] codes = data.Split(AppPreferences.BarCodeEndChar, StringSplitOptions.None);
-                if(codes.Length > 0)
+                if(codes.Length > 1)
                 {
-                    foreach(string s in codes)
+                    foreach(string s in codes[..^1])
                     {
                         if (s.Length > 0)
                             App.Current.SendBarCode(s);
@@ -149,10 +149,10 @@ namespace AlneZa
                     isTextChangingFromCode = true;
                     try
                     {
-                        // The removal length is offset by -1, so one character of the last
-                        // delimiter stays in the field; the catch swallows any out-of-range error
-                        // so a malformed buffer never crashes the scan handler.
-                        this.editTextHidden.Text = data.Remove(0, data.LastIndexOf(AppPreferences.BarCodeEndChar) + AppPreferences.BarCodeEndChar.Length-1);
+                        // The sent codes and the last delimiter are removed; the catch swallows
+                        // any out-of-range error so a malformed buffer never crashes the scan
+                        // handler.
+                        this.editTextHidden.Text = data.Remove(0, data.LastIndexOf(AppPreferences.BarCodeEndChar) + AppPreferences.BarCodeEndChar.Length);
                     }
                     catch
                     {

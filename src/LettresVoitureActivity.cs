@@ -94,11 +94,11 @@ namespace AlneZa
                 editTextScanIntegre.Text = string.Empty;
                 isTextChangingFromCode = false;
             } else { // Gestion du code barre avec séparateur
-                // Split always gives at least one element, so the else branch below is never
-                // reached.
+                // Only the parts followed by an end character are sent; without one, the text
+                // waits in the field, up to the size check in the else branch below.
                 string[] codeSplit = s.Split(AppPreferences.BarCodeEndChar);
-                if (codeSplit.Length > 0) {
-                    foreach (string item in codeSplit) {
+                if (codeSplit.Length > 1) {
+                    foreach (string item in codeSplit[..^1]) {
                         if (item.Length > 0) {
                             App.Current.SendBarCode(item);
                         }
@@ -106,10 +106,9 @@ namespace AlneZa
                     isTextChangingFromCode = true;
                     // On ne garde que le dernier code barre pour continuer le scan du code barre entier
                     try {
-                        // With a one-character delimiter this keeps the text from the last
-                        // delimiter onward. For example, "AB|CD" keeps "|CD". Any exception is
-                        // swallowed and the text is left as it was.
-                        editTextScanIntegre.Text = s.Remove(0, s.LastIndexOf(AppPreferences.BarCodeEndChar) + AppPreferences.BarCodeEndChar.Length - 1);
+                        // This keeps the text after the last delimiter. For example, "AB|CD"
+                        // keeps "CD". Any exception is swallowed and the text is left as it was.
+                        editTextScanIntegre.Text = s.Remove(0, s.LastIndexOf(AppPreferences.BarCodeEndChar) + AppPreferences.BarCodeEndChar.Length);
                     } catch {
                     } finally {
                         isTextChangingFromCode = false;

@@ -86,14 +86,14 @@ namespace AlneZa
             }
             else
             {
-                // Split on the configured end character; trailing and doubled delimiters produce
-                // empty parts, which the loop below skips.
+                // Split on the configured end character; doubled delimiters produce empty parts,
+                // which the loop below skips. The last part is not yet ended, so it is not sent.
                 string[] arrBarcode = bc.Split(AppPreferences.BarCodeEndChar);
-                // Split always returns at least one element, so this test always passes and the
-                // length guard in the else branch below is never reached.
-                if (arrBarcode.Length > 0)
+                // More than one part means at least one end character; with none, the text waits
+                // in the field, up to the length guard in the else branch below.
+                if (arrBarcode.Length > 1)
                 {
-                    foreach (string barcode in arrBarcode)
+                    foreach (string barcode in arrBarcode[..^1])
                     {
                         if (barcode.Length > 0)
                         {
@@ -105,11 +105,9 @@ namespace AlneZa
                     {
                         // Keeps only the text after the last delimiter, so a partial code still
                         // being typed by the scanner stays in the field. With a one-char
-                        // delimiter, "A;B;C" sends A, B and C and then leaves "C" in the field:
-                        // Length - 1 cancels the +Length, so Remove cuts at the last delimiter's
-                        // index and keeps the delimiter too. Any exception leaves the field
-                        // unchanged.
-                        editTextScanIntegre.Text = bc.Remove(0, bc.LastIndexOf(AppPreferences.BarCodeEndChar) + AppPreferences.BarCodeEndChar.Length - 1);
+                        // delimiter, "A;B;C" sends A and B and then leaves "C" in the field. Any
+                        // exception leaves the field unchanged.
+                        editTextScanIntegre.Text = bc.Remove(0, bc.LastIndexOf(AppPreferences.BarCodeEndChar) + AppPreferences.BarCodeEndChar.Length);
                         isTextChangingFromCode = false;
                     }
                     catch

@@ -54,6 +54,16 @@ namespace AlneZa.Tests
 			return Screen;
 		}
 
+		/// <summary>From the menu: picks that row of the settings' barcode end characters, then comes back to the menu.</summary>
+		public void EndCharacter(int choice)
+		{
+			Do("menu Paramètres");
+			Do("menu Caractère de fin de code-barre");
+			Do("select spinner_bc_end " + choice);
+			Do("tap buttonSave");
+			Do("back");
+		}
+
 		public void Dispose() => execute("quit");
 
 		sealed class AppProcess : AssemblyLoadContext

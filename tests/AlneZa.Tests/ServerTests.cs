@@ -102,6 +102,17 @@ namespace AlneZa.Tests
 			phone.Do("tap Valider");
 			phone.Wait("text_view_recap_poids: \"Poids : 5,000kg\"");
 			WebServices.Logged("weight 5 on EXP1002");
+
+			phone.Do("back");
+			phone.Do("back");
+			phone.EndCharacter(1);
+			phone.Do("tap buttonScanner");
+			phone.Do("item scanFragment_listView 0");
+			phone.Do("type editText_hidden COLIS00");
+			Assert.Contains("editText_hidden: \"COLIS0\"", phone.Do("type editText_hidden COLIS0005 COLIS0"));
+			phone.Do("back");
+			phone.Wait("1: \"Garage Petit");
+			Assert.Contains("scanFragment_listView: 2 rows", phone.Screen);
 		}
 
 		[Fact]
@@ -174,6 +185,16 @@ namespace AlneZa.Tests
 			phone.Do("type saisieManuelle COLIS0009");
 			phone.Do("tap Valider");
 			phone.Wait("url: http://mob.parcels.example/cmr/" + cmr + ".pdf");
+
+			phone.Do("back");
+			phone.Do("back");
+			phone.EndCharacter(1);
+			phone.Do("tap buttonLdv");
+			phone.Do("type editTextScanIntegre COLIS00");
+			phone.Do("type editTextScanIntegre COLIS0009 COL");
+			phone.Wait("url: http://mob.parcels.example/cmr/" + cmr + ".pdf");
+			Assert.Contains("editTextScanIntegre: \"COL\"", phone.Do("back"));
+			Assert.DoesNotContain(WebServices.Log, l => l.Contains("tracking_number COLIS00:"));
 		}
 
 		[Fact]

@@ -83,6 +83,17 @@ namespace AlneZa.Tests
 			phone.Do("choose 1");
 			phone.Do("tap Valider");
 			Assert.Contains("scanFragment_listView: 1 rows\n    0: \"COLIS8\"", phone.Screen);
+
+			phone.Do("back");
+			phone.EndCharacter(1);
+			phone.Do("tap buttonScanner");
+			phone.Do("type editTextScanIntegre COLIS6");
+			Assert.Contains("editTextScanIntegre: \"COLIS55\"", phone.Do("type editTextScanIntegre COLIS6 COLIS55"));
+			phone.Do("type editTextScanIntegre COLIS55 ");
+			phone.Wait("2: \"COLIS55\"");
+			Assert.Contains("editTextScanIntegre: \"\"", phone.Screen);
+			Assert.Contains("scanFragment_listView: 3 rows\n    0: \"COLIS8\"", phone.Screen);
+			Assert.Contains("1: \"COLIS6\"", phone.Screen);
 		}
 
 		[Fact]
