@@ -615,6 +615,8 @@ namespace AlneZa
 
                 }
             }
+            if (laPhoto.TheSendingState == Photo.SendingState.Sending)
+                laPhoto.TheSendingState = Photo.SendingState.Unsent;
             lastPhoto = null;
 
             this.RefreshPhotos();
@@ -699,6 +701,8 @@ namespace AlneZa
                     }
                 }
             }
+            if (laPhoto.TheSendingState == Photo.SendingState.Sending)
+                laPhoto.TheSendingState = Photo.SendingState.Unsent;
             RefreshPhotos();
             App.SaveExpeditionsOnDevice(App.fileSelectionnee);
         }
@@ -765,6 +769,8 @@ namespace AlneZa
                         }
                     }
                 }
+                if (laPhoto.TheSendingState == Photo.SendingState.Sending)
+                    laPhoto.TheSendingState = Photo.SendingState.Unsent;
             }
         }
 

@@ -390,6 +390,10 @@ namespace AlneZa
 
                 }
             }
+            if (laPhoto.TheSendingState == Photo.SendingState.Sending)
+            {
+                laPhoto.TheSendingState = Photo.SendingState.Unsent;
+            }
             RefreshPhotos();
             lastPhoto = null;
         }
@@ -476,6 +480,10 @@ namespace AlneZa
                     }
 
                 }
+            }
+            if (laPhoto.TheSendingState == Photo.SendingState.Sending)
+            {
+                laPhoto.TheSendingState = Photo.SendingState.Unsent;
             }
             RefreshPhotos();
         }
@@ -575,6 +583,10 @@ namespace AlneZa
                         }
                     }
                 }
+            }
+            if (laFile.laSignature.TheSendingState == Photo.SendingState.Sending)
+            {
+                laFile.laSignature.TheSendingState = Photo.SendingState.Unsent;
             }
             RefreshSignature();
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace AlneZa.Tests
@@ -5,6 +6,12 @@ namespace AlneZa.Tests
 	/// <summary>Jobs 7, 8 and 9 where they rest on the camera, images and the signature pad.</summary>
 	public class CameraTests
 	{
+		/// <summary>The photos taken so far are gone from the phone's storage.</summary>
+		static void DeletePhotoFiles(Phone phone)
+		{
+			foreach (var photo in Directory.GetFiles(phone.DataDir, "photo_*.jpg", SearchOption.AllDirectories)) File.Delete(photo);
+		}
+
 		[Fact]
 		public void With_the_camera_on_a_barcode_shown_on_each_scanning_screen_does_its_job()
 		{
@@ -82,7 +89,10 @@ namespace AlneZa.Tests
 			Assert.Contains("-- dialog: La photo n'a pas pu être envoyée --", phone.Screen);
 			phone.Do("tap Renvoyer");
 			phone.Wait("toast: Serveur injoignable");
+			DeletePhotoFiles(phone);
 			phone.Do("longitem grid_view_photos 0");
+			phone.Do("tap Renvoyer");
+			Assert.Contains("-- dialog: La photo n'a pas pu être envoyée --", phone.Do("longitem grid_view_photos 0"));
 			Assert.Contains("grid_view_photos: 0 rows", phone.Do("tap Supprimer"));
 		}
 
@@ -94,6 +104,17 @@ namespace AlneZa.Tests
 			phone.Do("type editTextScanIntegre COLIS0011");
 			phone.Wait("0: \"Pharmacie Girard");
 			phone.Do("tap buttonValidation");
+			phone.Do("network off");
+			phone.Do("tap buttonPhoto");
+			phone.Do("camera " + Images.Photo());
+			phone.Wait("toast: Connexion réseau indisponible");
+			phone.Do("network on");
+			DeletePhotoFiles(phone);
+			phone.Do("longitem gridViewPhotos 0");
+			phone.Do("tap Renvoyer");
+			Assert.Contains("-- dialog: Échec de l'envoi --", phone.Do("longitem gridViewPhotos 0"));
+			Assert.Contains("gridViewPhotos: 0 rows", phone.Do("tap Supprimer"));
+
 			phone.Do("tap buttonPhoto");
 			phone.Do("camera " + Images.Photo());
 			phone.Wait("toast: Photo envoyée avec succès");
