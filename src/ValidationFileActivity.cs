@@ -328,7 +328,7 @@ namespace AlneZa
 
             if (json64.Length > 0)
             {
-                string urlWeb = "http://mob.tracking-service.example/post.php";
+                string urlWeb = "https://mob.tracking-service.example/post.php";
                 urlWeb += "?token=" + AppPreferences.Token;
 
                 JsonPhoto download = new JsonPhoto();
@@ -420,7 +420,7 @@ namespace AlneZa
 
             if (json64.Length > 0)
             {
-                string urlWeb = "http://mob.tracking-service.example/post.php";
+                string urlWeb = "https://mob.tracking-service.example/post.php";
                 urlWeb += "?token=" + AppPreferences.Token;
 
                 JsonPhoto download = new JsonPhoto();
@@ -524,7 +524,7 @@ namespace AlneZa
 
             if (json64.Length > 0)
             {
-                string urlWeb = "http://mob.tracking-service.example/post.php";
+                string urlWeb = "https://mob.tracking-service.example/post.php";
                 urlWeb += "?token=" + AppPreferences.Token;
 
                 JsonPhoto download = new JsonPhoto();
@@ -742,7 +742,7 @@ namespace AlneZa
             string json64 = GenererJson();
 
             // Envoi du fichier JSON
-            string urlWeb = "http://mob.tracking-service.example/cmr.php";
+            string urlWeb = "https://mob.tracking-service.example/cmr.php";
             urlWeb += "?token=" + AppPreferences.Token;
 
             string retour = string.Empty;
