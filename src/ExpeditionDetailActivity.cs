@@ -820,7 +820,7 @@ namespace AlneZa
                     if (jRet.error.Length == 0)
                     {
                         this.expe.Poids = lePoids;
-                        this.textViewPoids.Text = "Poids : " + AlneZa.Utils.ValeurXML.FormatAbsoluDecimales(this.expe.Poids, 3) + "kg";
+                        this.RunOnUiThread(() => this.textViewPoids.Text = "Poids : " + AlneZa.Utils.ValeurXML.FormatAbsoluDecimales(this.expe.Poids, 3) + "kg");
                         App.SaveExpeditionsOnDevice(App.fileSelectionnee);
                     }
                     else
@@ -879,7 +879,7 @@ namespace AlneZa
                     if (jRet.error.Length == 0)
                     {
                         this.expe.Note = laNote;
-                        this.textViewNotes.Text = this.expe.Note;
+                        this.RunOnUiThread(() => this.textViewNotes.Text = this.expe.Note);
                         App.SaveExpeditionsOnDevice(App.fileSelectionnee);
                     }
                     else

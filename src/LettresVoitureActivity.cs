@@ -210,7 +210,7 @@ namespace AlneZa
         {
             buttonSemaine.Visibility = ViewStates.Gone;
             isWeekDisplayed = true;
-            // Loads off the UI thread; RequestLdvAsync touches views from there.
+            // Loads off the UI thread; RequestLdvAsync hands its view changes to the UI thread.
             Task.Run(() => AfficherLdv(week:true));
         }
 
@@ -391,14 +391,15 @@ namespace AlneZa
                 } catch (Exception) {
                     DisplayToast("Serveur injoignable", ToastLength.Long);
                     // The failure paths reset the week flag and show the button again so the user
-                    // can retry; they run on a pooled thread.
+                    // can retry; they run on a pooled thread, so the button is shown on the UI
+                    // thread.
                     isWeekDisplayed = false;
-                    buttonSemaine.Visibility = ViewStates.Visible;
+                    RunOnUiThread(() => buttonSemaine.Visibility = ViewStates.Visible);
                 }
             } else {
                 DisplayToast("Connexion réseau indisponible", ToastLength.Long);
                 isWeekDisplayed = false;
-                buttonSemaine.Visibility = ViewStates.Visible;
+                RunOnUiThread(() => buttonSemaine.Visibility = ViewStates.Visible);
                 return;
             }
 
@@ -412,7 +413,7 @@ namespace AlneZa
                 {
                     DisplayToast("Erreur de récupération des lettres de voiture", ToastLength.Long);
                     isWeekDisplayed = false;
-                    buttonSemaine.Visibility = ViewStates.Visible;
+                    RunOnUiThread(() => buttonSemaine.Visibility = ViewStates.Visible);
                     return;
                 }
 
@@ -430,7 +431,7 @@ namespace AlneZa
                     }
                     DisplayToast("Erreur de récupération des lettres de voiture", ToastLength.Long);
                     isWeekDisplayed = false;
-                    buttonSemaine.Visibility = ViewStates.Visible;
+                    RunOnUiThread(() => buttonSemaine.Visibility = ViewStates.Visible);
                 }
             }
 
