@@ -120,9 +120,10 @@ namespace AlneZa
                     // Affiche un toast sur l'UI
                     Toast.MakeText(this, $"Scanné : {result.Text}", ToastLength.Short).Show();
                     // Volume 100 is the top of the 0 to 100 range, and 150 is the tone length in
-                    // ms.
+                    // ms; the generator is released once the tone is over.
                     ToneGenerator tone = new ToneGenerator(Stream.Music, 100);
                     tone.StartTone(Tone.CdmaAlertCallGuard, 150);
+                    System.Threading.Tasks.Task.Delay(150).ContinueWith(t => tone.Release());
                 });
             }
         }

@@ -188,6 +188,7 @@ namespace AlneZa
                     Toast.MakeText(this, $"Scanné : {result.Text}", ToastLength.Short).Show();
                     ToneGenerator tone = new ToneGenerator(Stream.Music, 100);
                     tone.StartTone(Tone.CdmaAlertCallGuard, 150);
+                    Task.Delay(150).ContinueWith(t => tone.Release());
                 });
             }
         }

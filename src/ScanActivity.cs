@@ -384,6 +384,7 @@ namespace AlneZa
                     // Beep sound
                     Android.Media.ToneGenerator toneGen1 = new Android.Media.ToneGenerator(Android.Media.Stream.Music, 100);
                     toneGen1.StartTone(Android.Media.Tone.CdmaPip, 150);
+                    System.Threading.Tasks.Task.Delay(150).ContinueWith(t => toneGen1.Release());
                 });
             }
         }

@@ -14,6 +14,8 @@ namespace Android.Media
 			StandIn.Device.Event("beep", 1000);
 			return true;
 		}
+
+		public void Release() { }
 	}
 }
 
