@@ -47,6 +47,7 @@ namespace AlneZa
         protected override void OnResume() {
             base.OnResume();
             StartCameraScan();
+            SetFlashIcon();
         }
 
         protected override void OnPause() {

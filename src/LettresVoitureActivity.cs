@@ -300,6 +300,7 @@ namespace AlneZa
                 scanCamArea.Visibility = ViewStates.Gone;
                 StopCameraScan();
             }
+            SetFlashIcon();
         }
 
         protected override void OnPause()
