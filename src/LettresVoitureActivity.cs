@@ -461,8 +461,9 @@ namespace AlneZa
         /// </summary>
         private void SortAndDisplayLdv(JsonCmrs cmrs)
         {
-            // A new list is built, so the adapter only sees it after UpdateData.
-            lesLdv = new List<LettreDeVoiture>();
+            // A new list is built aside and handed to the UI thread once sorted, so the adapter
+            // only sees it after UpdateData.
+            List<LettreDeVoiture> nouvellesLdv = new List<LettreDeVoiture>();
             foreach (JsonLdv item in cmrs.data) {
                 DateTime d;
                 // A date that fails to parse becomes DateTime.MinValue and sorts last.
@@ -479,11 +480,12 @@ namespace AlneZa
                     Type = item.type
                 };
 
-                lesLdv.Add(Ldv);
+                nouvellesLdv.Add(Ldv);
             }
 
             // Comparing y to x sorts newest first.
-            lesLdv.Sort((LettreDeVoiture x, LettreDeVoiture y) => DateTime.Compare(y.Date, x.Date));
+            nouvellesLdv.Sort((LettreDeVoiture x, LettreDeVoiture y) => DateTime.Compare(y.Date, x.Date));
+            RunOnUiThread(() => lesLdv = nouvellesLdv);
         }
 
         #region menu
