@@ -39,10 +39,10 @@ namespace AlneZa
 
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
-            // Returns null when the position is past the end, which can happen when the list is
-            // replaced before a refresh.
+            // Returns an empty row when the position is past the end, which can happen when the
+            // list is replaced before a refresh.
             if (position >= Count) {
-                return null;
+                return context.LayoutInflater.Inflate(Resource.Layout.element_liste_tournees, null);
             }
 
             Expedition expedition = items[position];
