@@ -47,7 +47,7 @@ namespace AlneZa{
                 imageView = new ImageView(context);
             }
 
-            // A missing file returns the view unchanged. A recycled view may then still show an
+            // A missing file returns the view emptied, since a recycled view may still show an
             // earlier photo and tint.
             if (File.Exists(photo.Path))
             {
@@ -77,6 +77,8 @@ namespace AlneZa{
             }
             else
             {
+                imageView.SetImageBitmap(null);
+                imageView.ClearColorFilter();
                 return imageView;
             }
 
