@@ -319,7 +319,7 @@ namespace AlneZa
         {
             string fileName = lastPhoto.AbsolutePath;
             Photo laPhoto = new Photo { Path = fileName };
-            laFile.lesPhotos.Add(laPhoto);
+            RunOnUiThread(() => laFile.lesPhotos.Add(laPhoto));
 
             string json64 = App.ConvertToBase64Jpg(fileName);
 
