@@ -361,6 +361,7 @@ namespace AlneZa
                     }
                     catch (Exception)
                     {
+                        this.DisplayToast("Impossible de créer le dossier des photos", ToastLength.Long);
                         return;
                     }
                 }

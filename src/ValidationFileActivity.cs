@@ -276,6 +276,7 @@ namespace AlneZa
                 }
                 catch (Exception)
                 {
+                    DisplayToast("Impossible de créer le dossier des photos", ToastLength.Short);
                     return;
                 }
             }
