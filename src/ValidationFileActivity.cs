@@ -408,7 +408,7 @@ namespace AlneZa
             }
             if (laPhoto.Path.Length == 0)
             {
-                laFile.lesPhotos.Remove(laPhoto);
+                RunOnUiThread(() => laFile.lesPhotos.Remove(laPhoto));
                 RefreshPhotos();
                 return;
             }

@@ -118,6 +118,7 @@ namespace AlneZa.Tests
 			phone.Do("tap buttonPhoto");
 			phone.Do("camera " + Images.Photo());
 			phone.Wait("toast: Photo envoyée avec succès");
+			WebServices.Logged("POST https://mob.tracking-service.example/post.php: photo stored");
 
 			phone.Do("tap buttonSigner");
 			Assert.Contains("signaturePadView: signature: blank", phone.Screen);
@@ -130,7 +131,7 @@ namespace AlneZa.Tests
 			phone.Wait("toast: Signature envoyée");
 			Assert.Contains("imageViewSignature: image 160x160", phone.Screen);
 			phone.Do("tap buttonEnvoyer");
-			WebServices.Logged("CMR\\d+ Ramasse, 1 shipments, 1/1 parcels, note \"\" gps .*, 1 photos, signature http://mob.parcels.example/photos/P\\d+.jpg");
+			WebServices.Logged("POST https://mob.tracking-service.example/cmr.php: CMR\\d+ Ramasse, 1 shipments, 1/1 parcels, note \"\" gps .*, 1 photos, signature http://mob.parcels.example/photos/P\\d+.jpg");
 		}
 	}
 }
