@@ -39,7 +39,7 @@ namespace AlneZa
             textViewVersion.Text = "Version 2.1.0.0 du 28/05/2021";
 
             string s = "En vous connectant, vous acceptez les <a href=\"http://mobile.example/mentionslegales.php\">conditions générales d'utilisation</a>";
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 24)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N)
             {
                 textViewCGU.TextFormatted = Android.Text.Html.FromHtml(s, Android.Text.FromHtmlOptions.ModeCompact | Android.Text.FromHtmlOptions.ModeLegacy);
             }

@@ -151,7 +151,7 @@ namespace AlneZa
         {
             Task.Run(() =>
             {
-                if ((int)Build.VERSION.SdkInt >= 26) // Android 8 or later
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O) // Android 8 or later
                 {
                     Application.Context.StartForegroundService(new Android.Content.Intent(Application.Context, typeof(ScanService)));
                 }
@@ -210,7 +210,7 @@ namespace AlneZa
         {
             Task.Run(() =>
             {
-                if ((int)Build.VERSION.SdkInt >= 26) // Android 8 or later
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O) // Android 8 or later
                 {
                     Application.Context.StartForegroundService(new Android.Content.Intent(Application.Context, typeof(LocationService)));
                 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Android.OS
 {
-	public enum BuildVersionCodes { O = 26, Q = 29, R = 30 }
+	public enum BuildVersionCodes { N = 24, O = 26, Q = 29, R = 30 }
 
 	public static class Build
 	{
