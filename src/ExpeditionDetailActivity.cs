@@ -302,7 +302,7 @@ namespace AlneZa
 
             builder.SetCancelable(false).SetPositiveButton("Valider", delegate
             {
-                var taskExpedEnvoi = Task.Run(() => UploadNoteAsync(userdata.Text));
+                Task.Run(() => UploadNoteAsync(userdata.Text));
                 dialog.Dismiss();
             }).SetNegativeButton("Annuler", (c, ev) =>
             {
@@ -331,7 +331,7 @@ namespace AlneZa
                 // Input that does not parse as an integer is dropped silently and nothing is sent.
                 if (int.TryParse(userdata.Text, out poids))
                 {
-                    var taskActuPoids = Task.Run(() => UploadWeightAsync(poids));
+                    Task.Run(() => UploadWeightAsync(poids));
                 }
                 dialog.Dismiss();
             }).SetNegativeButton("Annuler", (s, ev) =>
@@ -357,7 +357,7 @@ namespace AlneZa
                 {
                     try
                     {
-                        Directory.CreateDirectory(App.photoPath.ToString());
+                        Directory.CreateDirectory(App.photoPath);
                     }
                     catch (Exception)
                     {

@@ -388,8 +388,7 @@ namespace AlneZa
 
             if (App.IsOnline(this)) {
                 try {
-                    string httpReturn = await (await App.clientHttp.GetAsync(url)).Content.ReadAsStringAsync();
-                    retour = httpReturn;
+                    retour = await (await App.clientHttp.GetAsync(url)).Content.ReadAsStringAsync();
                 } catch (Exception) {
                     DisplayToast("Serveur injoignable", ToastLength.Long);
                     // The failure paths reset the week flag and show the button again so the user
@@ -447,7 +446,7 @@ namespace AlneZa
         {
             RunOnUiThread(new Action(() =>
             {
-                ListLdvAdapter listLdvAdapter = ((ListLdvAdapter)listView.Adapter);
+                ListLdvAdapter listLdvAdapter = (ListLdvAdapter)listView.Adapter;
                 if (listLdvAdapter != null)
                 {
                     listLdvAdapter.UpdateData(lesLdv);

@@ -295,7 +295,7 @@ namespace AlneZa
 			string repertoireAppli = Path.Combine(App.internalPath, "Lanbebex");
 			try
 			{
-				var myFile = repertoireAppli.ToString();
+				var myFile = repertoireAppli;
 				if (!Directory.Exists(myFile))
 				{
 					Directory.CreateDirectory(myFile);

@@ -49,7 +49,7 @@ namespace AlneZa
             {
                 try
                 {
-                    Directory.CreateDirectory(folder.ToString());
+                    Directory.CreateDirectory(folder);
                 }
                 catch (Exception error)
                 {
@@ -81,7 +81,7 @@ namespace AlneZa
                 {
                     Intent returnIntent = new Intent();
 
-                    returnIntent.PutExtra("signature", file.ToString());
+                    returnIntent.PutExtra("signature", file);
                     SetResult(Result.Ok, returnIntent);
                 }
                 else

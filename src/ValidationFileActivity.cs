@@ -272,7 +272,7 @@ namespace AlneZa
             {
                 try
                 {
-                    Directory.CreateDirectory(App.photoPath.ToString());
+                    Directory.CreateDirectory(App.photoPath);
                 }
                 catch (Exception)
                 {
@@ -345,8 +345,7 @@ namespace AlneZa
                 {
                     try
                     {
-                        HttpResponseMessage response;
-                        response = await App.clientHttp.PostAsync(urlWeb, new StringContent(sendJson, Encoding.UTF8, "application/json"));
+                        HttpResponseMessage response = await App.clientHttp.PostAsync(urlWeb, new StringContent(sendJson, Encoding.UTF8, "application/json"));
                         retour = await response.Content.ReadAsStringAsync();
                     }
                     catch (Exception)
@@ -380,7 +379,7 @@ namespace AlneZa
                         }
                         else
                         {
-                            if (serverResult.error.ToString() == "Erreur recuperation compte token")
+                            if (serverResult.error == "Erreur recuperation compte token")
                             {
                                 App.Current.OnTokenExpired();
                             }
@@ -541,8 +540,7 @@ namespace AlneZa
                 {
                     try
                     {
-                        HttpResponseMessage response;
-                        response = await App.clientHttp.PostAsync(urlWeb, new StringContent(sendJson, Encoding.UTF8, "application/json"));
+                        HttpResponseMessage response = await App.clientHttp.PostAsync(urlWeb, new StringContent(sendJson, Encoding.UTF8, "application/json"));
                         retour = await response.Content.ReadAsStringAsync();
                     }
                     catch (Exception)
@@ -613,7 +611,7 @@ namespace AlneZa
 
                     // On charge les photos à l'échelle souhaitée        
                     options.InJustDecodeBounds = false;
-                    options.InSampleSize = (int)inSampleSize;
+                    options.InSampleSize = inSampleSize;
 
                     Bitmap imageBitmap = BitmapFactory.DecodeFile(laFile.laSignature.Path, options);
 
@@ -752,8 +750,7 @@ namespace AlneZa
             {
                 try
                 {
-                    HttpResponseMessage response;
-                    response = await App.clientHttp.PostAsync(urlWeb, new StringContent(json64, Encoding.UTF8, "application/json"));
+                    HttpResponseMessage response = await App.clientHttp.PostAsync(urlWeb, new StringContent(json64, Encoding.UTF8, "application/json"));
                     retour = await response.Content.ReadAsStringAsync();
                 }
                 catch (Exception)

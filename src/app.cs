@@ -367,8 +367,7 @@ namespace AlneZa
             try
             {
                 var res = await clientHttp.PostAsync(url, new StringContent(json, System.Text.Encoding.UTF8, "application/json"));
-                var texte = await res.Content.ReadAsStringAsync();
-                rep = texte;
+                rep = await res.Content.ReadAsStringAsync();
             }
             catch (Exception)
             {
@@ -595,11 +594,9 @@ namespace AlneZa
 
         public static void DeletePhotoDir()
         {
-            var rep = photoPath;
-
             try
             {
-                System.IO.Directory.Delete(rep, true);
+                System.IO.Directory.Delete(photoPath, true);
             }
             catch (Exception) { }
         }
@@ -872,7 +869,7 @@ namespace AlneZa
 
         public void OnTokenExpired()
         {
-            TokenExpired.Invoke(this, new BarCodeScannedEventArgs()); ;
+            TokenExpired.Invoke(this, new BarCodeScannedEventArgs());
         }
 
         public bool AddBarCode(string json, string barcode)
@@ -894,7 +891,7 @@ namespace AlneZa
 
             if (rCode != null && rCode.error.Length > 0)
             {
-                var erreur = rCode.error.ToString();
+                var erreur = rCode.error;
 
                 if (erreur == "Erreur recuperation compte token")
                 {
@@ -932,7 +929,7 @@ namespace AlneZa
 
                 foreach (var colis in tmp.LesColis)
                 {
-                    if (colis.CodeBarre == ((object)rCode.serial).ToString())
+                    if (colis.CodeBarre == rCode.serial.ToString())
                     {
                         colis.Etat = Colis.EtatColis.Present;
                         laFile.OnCountChanged(EventArgs.Empty);
@@ -1058,8 +1055,7 @@ namespace AlneZa
                     if (System.IO.File.Exists(fichier))
                     {
                         // charger expéditions depuis fichier
-                        List<Expedition> liste = new List<Expedition>();
-                        liste = AnalyseFichierExpeditions(fichier);
+                        List<Expedition> liste = AnalyseFichierExpeditions(fichier);
                         
                         switch(numeroFile)
                         {
