@@ -188,25 +188,25 @@ namespace AlneZa
         }
 
         /// <summary>
-        /// The same handler is attached to files 0, 1 and 2; the matching removal in
-        /// UnsubscribeFromCountChange must list the same indexes.
+        /// The same handler is attached to the three queues; the matching removal in
+        /// UnsubscribeFromCountChange must list the same queues.
         /// </summary>
         private void SubscribeToCountChange()
         {
-            App.GetFile(0).CountChanged += ScanActivity_CountChanged;
-            App.GetFile(1).CountChanged += ScanActivity_CountChanged;
-            App.GetFile(2).CountChanged += ScanActivity_CountChanged;
+            App.GetFile(FileType.Ramasse).CountChanged += ExpeditionDetailActivity_CountChanged;
+            App.GetFile(FileType.Relais).CountChanged += ExpeditionDetailActivity_CountChanged;
+            App.GetFile(FileType.Livraison).CountChanged += ExpeditionDetailActivity_CountChanged;
         }
-        private void ScanActivity_CountChanged(object sender, System.EventArgs e)
+        private void ExpeditionDetailActivity_CountChanged(object sender, System.EventArgs e)
         {
             this.RefreshList();
         }
 
         private void UnsubscribeFromCountChange()
         {
-            App.GetFile(0).CountChanged -= ScanActivity_CountChanged;
-            App.GetFile(1).CountChanged -= ScanActivity_CountChanged;
-            App.GetFile(2).CountChanged -= ScanActivity_CountChanged;
+            App.GetFile(FileType.Ramasse).CountChanged -= ExpeditionDetailActivity_CountChanged;
+            App.GetFile(FileType.Relais).CountChanged -= ExpeditionDetailActivity_CountChanged;
+            App.GetFile(FileType.Livraison).CountChanged -= ExpeditionDetailActivity_CountChanged;
         }
 
         protected override void OnPause()

@@ -330,8 +330,8 @@ namespace AlneZa
             // Only non-empty links are opened, as a view intent.
             if (url.Length > 0)
             {
-                Intent context = new Intent(Intent.ActionView, Android.Net.Uri.Parse(url));
-                StartActivity(context);
+                Intent intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(url));
+                StartActivity(intent);
             }
         }
 
@@ -468,7 +468,7 @@ namespace AlneZa
                 // A date that fails to parse becomes DateTime.MinValue and sorts last.
                 DateTime.TryParse(item.date, out d);
 
-                LettreDeVoiture Ldv = new LettreDeVoiture {
+                LettreDeVoiture ldv = new LettreDeVoiture {
                     CmrId = item.cmr_id,
                     Url = item.public_url,
                     Date = d,
@@ -479,7 +479,7 @@ namespace AlneZa
                     Type = item.type
                 };
 
-                nouvellesLdv.Add(Ldv);
+                nouvellesLdv.Add(ldv);
             }
 
             // Comparing y to x sorts newest first.

@@ -68,8 +68,8 @@ namespace AlneZa
 			// screen.
 			if (AppPreferences.Token.Length > 0 && App.IsOnline(this))
 			{
-				var scanActivity = new Intent(this, typeof(MenuActivity));
-				StartActivity(scanActivity);
+				var menuActivity = new Intent(this, typeof(MenuActivity));
+				StartActivity(menuActivity);
 			}
 			else
 			{

@@ -229,8 +229,8 @@ namespace AlneZa
 				{
 					CheckRepertoires();
 
-					var scanActivity = new Intent(this, typeof(MainActivity));
-					StartActivity(scanActivity);
+					var mainActivity = new Intent(this, typeof(MainActivity));
+					StartActivity(mainActivity);
 					Finish();
 				}
 				else
@@ -244,8 +244,8 @@ namespace AlneZa
 					builder.SetMessage("Les permissions suivantes sont nécessaires au bon fonctionnement de l'application : \n- l'accès à la localisation du téléphone\n- l'accès à la caméra du téléphone");
 					builder.SetPositiveButton("J'ai compris", (c, ev) =>
 					{
-						var scanActivity = new Intent(this, typeof(MainActivity));
-						StartActivity(scanActivity);
+						var mainActivity = new Intent(this, typeof(MainActivity));
+						StartActivity(mainActivity);
 						dialog.Dismiss();
 						Finish();
 					});
@@ -265,8 +265,8 @@ namespace AlneZa
 					builder.SetMessage("L'accès à la localisation en arrière-plan est nécessaire au bon fonctionnement de l'application");
 					builder.SetPositiveButton("J'ai compris", (c, ev) =>
 					{
-						var scanActivity = new Intent(this, typeof(MainActivity));
-						StartActivity(scanActivity);
+						var mainActivity = new Intent(this, typeof(MainActivity));
+						StartActivity(mainActivity);
 						dialog.Dismiss();
 						Finish();
 					});
@@ -276,8 +276,8 @@ namespace AlneZa
 				}
 				else
 				{
-					var scanActivity = new Intent(this, typeof(MainActivity));
-					StartActivity(scanActivity);
+					var mainActivity = new Intent(this, typeof(MainActivity));
+					StartActivity(mainActivity);
 					Finish();
 				}
 			}
@@ -295,13 +295,13 @@ namespace AlneZa
 			string repertoireAppli = Path.Combine(App.internalPath, "Lanbebex");
 			try
 			{
-				var myFile = repertoireAppli;
-				if (!Directory.Exists(myFile))
+				var repertoire = repertoireAppli;
+				if (!Directory.Exists(repertoire))
 				{
-					Directory.CreateDirectory(myFile);
+					Directory.CreateDirectory(repertoire);
 				}
 
-				string deviceFilePath = Path.Combine(myFile, "Device.txt");
+				string deviceFilePath = Path.Combine(repertoire, "Device.txt");
 
 				if (File.Exists(deviceFilePath))
 				{
@@ -317,10 +317,10 @@ namespace AlneZa
 					sw.Close();
 				}
 
-				myFile = App.internalPath;
-				if (!Directory.Exists(myFile))
+				repertoire = App.internalPath;
+				if (!Directory.Exists(repertoire))
 				{
-					Directory.CreateDirectory(myFile);
+					Directory.CreateDirectory(repertoire);
 				}
 			}
 			catch (Exception)

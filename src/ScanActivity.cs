@@ -382,9 +382,9 @@ namespace AlneZa
                     Toast.MakeText(this, "Scanné : " + result.Text, ToastLength.Short).Show();
                     
                     // Beep sound
-                    Android.Media.ToneGenerator toneGen1 = new Android.Media.ToneGenerator(Android.Media.Stream.Music, 100);
-                    toneGen1.StartTone(Android.Media.Tone.CdmaPip, 150);
-                    System.Threading.Tasks.Task.Delay(150).ContinueWith(t => toneGen1.Release());
+                    Android.Media.ToneGenerator toneGen = new Android.Media.ToneGenerator(Android.Media.Stream.Music, 100);
+                    toneGen.StartTone(Android.Media.Tone.CdmaPip, 150);
+                    System.Threading.Tasks.Task.Delay(150).ContinueWith(t => toneGen.Release());
                 });
             }
         }

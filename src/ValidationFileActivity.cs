@@ -322,22 +322,22 @@ namespace AlneZa
             Photo laPhoto = new Photo { Path = fileName };
             RunOnUiThread(() => laFile.lesPhotos.Add(laPhoto));
 
-            string json64 = App.ConvertToBase64Jpg(fileName);
+            string base64jpg = App.ConvertToBase64Jpg(fileName);
 
             laPhoto.TheSendingState = Photo.SendingState.Sending;
             RefreshPhotos();
 
-            if (json64.Length > 0)
+            if (base64jpg.Length > 0)
             {
                 string urlWeb = "https://mob.tracking-service.example/post.php";
                 urlWeb += "?token=" + AppPreferences.Token;
 
-                JsonPhoto download = new JsonPhoto();
+                JsonPhoto jsonPhoto = new JsonPhoto();
 
-                download.type = "photo";
-                download.content = json64;
-                download.encrypt = string.Empty;
-                string sendJson = JsonConvert.SerializeObject(download);
+                jsonPhoto.type = "photo";
+                jsonPhoto.content = base64jpg;
+                jsonPhoto.encrypt = string.Empty;
+                string sendJson = JsonConvert.SerializeObject(jsonPhoto);
 
                 string retour = string.Empty;
 
@@ -416,19 +416,19 @@ namespace AlneZa
 
             RefreshPhotos();
 
-            string json64 = App.ConvertToBase64Jpg(laPhoto.Path);
+            string base64jpg = App.ConvertToBase64Jpg(laPhoto.Path);
 
-            if (json64.Length > 0)
+            if (base64jpg.Length > 0)
             {
                 string urlWeb = "https://mob.tracking-service.example/post.php";
                 urlWeb += "?token=" + AppPreferences.Token;
 
-                JsonPhoto download = new JsonPhoto();
+                JsonPhoto jsonPhoto = new JsonPhoto();
 
-                download.type = "photo";
-                download.content = json64;
-                download.encrypt = string.Empty;
-                string sendJson = JsonConvert.SerializeObject(download);
+                jsonPhoto.type = "photo";
+                jsonPhoto.content = base64jpg;
+                jsonPhoto.encrypt = string.Empty;
+                string sendJson = JsonConvert.SerializeObject(jsonPhoto);
 
                 string retour = string.Empty;
 
@@ -520,19 +520,19 @@ namespace AlneZa
 
             RefreshSignature();
 
-            string json64 = App.ConvertToBase64Png(laFile.laSignature.Path);
+            string base64png = App.ConvertToBase64Png(laFile.laSignature.Path);
 
-            if (json64.Length > 0)
+            if (base64png.Length > 0)
             {
                 string urlWeb = "https://mob.tracking-service.example/post.php";
                 urlWeb += "?token=" + AppPreferences.Token;
 
-                JsonPhoto download = new JsonPhoto();
+                JsonPhoto jsonPhoto = new JsonPhoto();
 
-                download.type = "photo";
-                download.content = json64;
-                download.encrypt = string.Empty;
-                string sendJson = JsonConvert.SerializeObject(download);
+                jsonPhoto.type = "photo";
+                jsonPhoto.content = base64png;
+                jsonPhoto.encrypt = string.Empty;
+                string sendJson = JsonConvert.SerializeObject(jsonPhoto);
 
                 string retour = string.Empty;
 
@@ -632,8 +632,8 @@ namespace AlneZa
                             break;
 
                         case Photo.SendingState.Sending:
-                            Color ngreyColor = Color.Argb(155, 200, 100, 100);
-                            imageViewSignature.SetColorFilter(ngreyColor, PorterDuff.Mode.SrcAtop);
+                            Color redColor = Color.Argb(155, 200, 100, 100);
+                            imageViewSignature.SetColorFilter(redColor, PorterDuff.Mode.SrcAtop);
                             break;
 
                         case Photo.SendingState.Sent:
@@ -738,7 +738,7 @@ namespace AlneZa
             DisableValidation();
 
             // Construction du fichier JSON
-            string json64 = GenererJson();
+            string json = GenererJson();
 
             // Envoi du fichier JSON
             string urlWeb = "https://mob.tracking-service.example/cmr.php";
@@ -750,7 +750,7 @@ namespace AlneZa
             {
                 try
                 {
-                    HttpResponseMessage response = await App.clientHttp.PostAsync(urlWeb, new StringContent(json64, Encoding.UTF8, "application/json"));
+                    HttpResponseMessage response = await App.clientHttp.PostAsync(urlWeb, new StringContent(json, Encoding.UTF8, "application/json"));
                     retour = await response.Content.ReadAsStringAsync();
                 }
                 catch (Exception)
@@ -800,7 +800,7 @@ namespace AlneZa
 
         private string GenererJson()
         {
-            JsonResult JsonResult = new JsonResult();
+            JsonResult jsonResult = new JsonResult();
 
             foreach (Expedition l in laFile.lesExpeditions)
             {
@@ -826,33 +826,33 @@ namespace AlneZa
                         switch (numeroFile)
                         {
                             case 0:
-                                JsonResult.retrievals.Add(typeSerial);
+                                jsonResult.retrievals.Add(typeSerial);
                                 break;
                             case 1:
-                                JsonResult.relay.Add(typeSerial);
+                                jsonResult.relay.Add(typeSerial);
                                 break;
                             case 2:
-                                JsonResult.delivery.Add(typeSerial);
+                                jsonResult.delivery.Add(typeSerial);
                                 break;
                         }
                     }
                 }
             }
 
-            JsonResult.validation = new JsonValidation();
-            JsonResult.validation.note = laFile.laNote;
+            jsonResult.validation = new JsonValidation();
+            jsonResult.validation.note = laFile.laNote;
 
             if(laLocalisation != null)
             {
-                JsonResult.validation.gps = new Gps();
-                JsonResult.validation.gps.lat = ValeurXML.FormatAbsoluDecimales(laLocalisation.Latitude, 6).Replace(",", ".");
-                JsonResult.validation.gps.longitude = ValeurXML.FormatAbsoluDecimales(laLocalisation.Longitude, 6).Replace(",", ".");
+                jsonResult.validation.gps = new Gps();
+                jsonResult.validation.gps.lat = ValeurXML.FormatAbsoluDecimales(laLocalisation.Latitude, 6).Replace(",", ".");
+                jsonResult.validation.gps.longitude = ValeurXML.FormatAbsoluDecimales(laLocalisation.Longitude, 6).Replace(",", ".");
             }
 
             string dateNow = DateTime.Now.ToString(@"yyyy-MM-ddTHH:mm:sszzz");
             // Pas génial, mais le srever ne veux pas des deux points entre les deux points qui indiquent la timezone... donc on la supprime.
             dateNow = dateNow.Remove(22, 1);
-            JsonResult.validation.date = dateNow;
+            jsonResult.validation.date = dateNow;
 
             List<string> lesPhotos = new List<string>();
             foreach (Photo p in laFile.lesPhotos)
@@ -863,12 +863,12 @@ namespace AlneZa
                 }
             }
 
-            JsonResult.validation.photos = lesPhotos;
-            JsonResult.validation.signature = laFile.laSignature.Url;
+            jsonResult.validation.photos = lesPhotos;
+            jsonResult.validation.signature = laFile.laSignature.Url;
 
-            string json64 = JsonConvert.SerializeObject(JsonResult);
+            string json = JsonConvert.SerializeObject(jsonResult);
 
-            return json64;
+            return json;
         }
 
         public override void OnBackPressed()
