@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AlneZa.Tests
 {
-	/// <summary>Jobs 4 and 5: a Bluetooth scanner paired from the settings, reconnected from the banner, read by the scan service.</summary>
+	/// <summary>A Bluetooth scanner paired from the settings, reconnected from the banner, read by the scan service.</summary>
 	public class BluetoothTests
 	{
 		const string Scanner = "bt-device Scanner Zebra 00:11:22:33:44:55";

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AlneZa.Tests
 {
-	/// <summary>Jobs 7, 8 and 9 where they rest on the camera, images and the signature pad.</summary>
+	/// <summary>Camera scanning, the shipment detail and the validation where they rest on the camera, images and the signature pad.</summary>
 	public class CameraTests
 	{
 		/// <summary>The photos taken so far are gone from the phone's storage.</summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace AlneZa.Tests
 {
-	/// <summary>Jobs 3, 9 and 11 where they rest on the phone's location.</summary>
+	/// <summary>The menu, the validation and GPS tracking where they rest on the phone's location.</summary>
 	public class LocationTests
 	{
 		const string Date = " 20\\d\\d-\\d\\d-\\d\\dT\\d\\d:\\d\\d:\\d\\d[+-]\\d{4}";

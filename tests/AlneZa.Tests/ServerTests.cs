@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AlneZa.Tests
 {
-	/// <summary>Jobs 2, 3, 6, 8, 9, 10 and 12 through the device and the stand-in web services.</summary>
+	/// <summary>Login, menu, scan screen, shipment detail, validation, consignment notes and token expiry through the device and the stand-in web services.</summary>
 	public class ServerTests
 	{
 		[Fact]

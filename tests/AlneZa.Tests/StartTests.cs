@@ -2,7 +2,7 @@ using Xunit;
 
 namespace AlneZa.Tests
 {
-	/// <summary>Jobs 1 to 3, 6 and 12 through the device, without the server: start, login checks, menu, scan screen, restart.</summary>
+	/// <summary>Start, login checks, menu, scan screen and restart through the device, without the server.</summary>
 	public class StartTests
 	{
 		[Fact]
